@@ -111,7 +111,7 @@ public sealed partial class RetainerListInspector : IDisposable
         var agentPtr = gameGui.GetAgentById((int)AgentId.RetainerList);
 
         var addon = new AddonMetadata(
-            IsFound: addonPtr.IsNull,
+            IsNull: addonPtr.IsNull,
             IsReady: addonPtr.IsNull == false && addonPtr.IsReady,
             IsVisible: addonPtr.IsNull == false && addonPtr.IsVisible,
             Name: addonPtr.IsNull ? null : addonPtr.Name,
@@ -120,7 +120,7 @@ public sealed partial class RetainerListInspector : IDisposable
             Source: "Typed API (IGameGui.GetAddonByName)");
 
         var agent = new AgentMetadata(
-            IsTypedLookupFound: agentPtr.IsNull,
+            IsNull: agentPtr.IsNull,
             IsAgentActive: agentPtr.IsNull == false && agentPtr.IsAgentActive,
             IsAddonReady: agentPtr.IsNull == false && agentPtr.IsAddonReady,
             IsAddonShown: agentPtr.IsNull == false && agentPtr.IsAddonShown,
@@ -152,14 +152,14 @@ public sealed partial class RetainerListInspector : IDisposable
         }
 
         return new RetainerListInspectionReport(
-            GeneratedAtUtc: generatedAtUtc,
-            IsRetainerConditionActive: isRetainerConditionActive,
-            RetainerListAddon: addon,
-            RetainerListAgent: agent,
-            AddonEventCount: addonEventCount,
-            LastAddonEventAtUtc: lastAddonEventAtUtc,
-            AgentEventCount: agentEventCount,
-            LastAgentEventAtUtc: lastAgentEventAtUtc,
+            CapturedAtUtc: generatedAtUtc,
+            IsOccupiedSummoningBell: isRetainerConditionActive,
+            Addon: addon,
+            Agent: agent,
+            AddonLifecycleEventCount: addonEventCount,
+            LastAddonLifecycleEventAtUtc: lastAddonEventAtUtc,
+            AgentLifecycleEventCount: agentEventCount,
+            LastAgentLifecycleEventAtUtc: lastAgentEventAtUtc,
             AtkValues: atkValues,
             VisibleTextNodes: visibleTextNodes,
             RowCandidates: rows,
@@ -226,16 +226,16 @@ public sealed partial class RetainerListInspector : IDisposable
         var helperWouldRender = hasWindowBounds;
 
         return new RetainerDebugSnapshot(
-            GeneratedAtUtc: DateTimeOffset.UtcNow,
+            CapturedAtUtc: DateTimeOffset.UtcNow,
             Addons: addons,
             HasDetectedRetainerName: hasDetectedRetainerName,
             DetectedRetainerName: detectedRetainerName,
-            HasWindowBounds: hasWindowBounds,
-            WindowBounds: windowBounds,
+            HasRetainerBounds: hasWindowBounds,
+            RetainerBounds: windowBounds,
             HelperWouldRender: helperWouldRender,
             HasResolvedProfile: hasResolvedProfile,
             ResolvedProfileName: hasResolvedProfile ? resolvedProfile?.FriendlyName ?? string.Empty : string.Empty,
-            ResolvedDetectedName: resolvedDetectedName);
+            ResolverDetectedName: resolvedDetectedName);
     }
 
     public RetainerResolutionDebugSnapshot CaptureRetainerResolutionDebugSnapshot(IReadOnlyList<RetainerProfile> profiles)
@@ -256,10 +256,10 @@ public sealed partial class RetainerListInspector : IDisposable
         var evaluation = EvaluateCurrentRetainerProfileResolution(profiles, observedTexts, fallbackDetectedName);
 
         return new RetainerResolutionDebugSnapshot(
-            GeneratedAtUtc: DateTimeOffset.UtcNow,
-            ProfileRows: profileRows,
-            ObservedTexts: observedTexts,
-            DetectedName: evaluation.DetectedName,
+            CapturedAtUtc: DateTimeOffset.UtcNow,
+            ConfiguredProfiles: profileRows,
+            ObservedUiTexts: observedTexts,
+            DetectedRetainerName: evaluation.DetectedName,
             HasResolvedProfile: evaluation.ResolvedProfileId is not null,
             ResolvedProfileName: evaluation.ResolvedProfileName,
             ResolvedProfileIndex: evaluation.ResolvedProfileIndex,
@@ -286,9 +286,9 @@ public sealed partial class RetainerListInspector : IDisposable
         return new RetainerClickFailureDiagnostics(
             RawSelectStringTexts: rawSelectStringTexts,
             ParsedRetainerName: detectedName,
-            ActiveProfileRows: activeProfileRows,
-            TryResolveCurrentRetainerProfileResult: "TryResolveCurrentRetainerProfile",
-            Snapshot: CaptureRetainerResolutionDebugSnapshot(profiles));
+            ProfilesPassedIntoResolver: activeProfileRows,
+            MatcherMethod: "TryResolveCurrentRetainerProfile",
+            Resolution: CaptureRetainerResolutionDebugSnapshot(profiles));
     }
 
     private List<string> ExtractVisibleAddonText(string addonName)
@@ -610,8 +610,8 @@ public sealed partial class RetainerListInspector : IDisposable
         var height = Math.Max(1f, addonStruct->GetScaledHeight(true));
 
         bounds = new AddonWindowBounds(
-            X: addonStruct->X,
-            Y: addonStruct->Y,
+            Left: addonStruct->X,
+            Top: addonStruct->Y,
             Width: width,
             Height: height);
         return true;
@@ -634,8 +634,8 @@ public sealed partial class RetainerListInspector : IDisposable
 
             values.Add(new AtkValueObservation(
                 Index: index,
-                Type: type.ToString(),
-                Preview: preview));
+                ValueType: type.ToString(),
+                Value: preview));
             index++;
         }
 
@@ -715,12 +715,12 @@ public sealed partial class RetainerListInspector : IDisposable
             var source = visibleTextNodes.First(value => string.Equals(value.Text.Trim(), stringCandidates[i], StringComparison.Ordinal));
 
             rows.Add(new RetainerRowCandidate(
-                Index: slotIndex,
-                SlotIndex: slotIndex,
-                DisplayString: stringCandidates[i],
-                RetainerName: "Not available",
-                Pointer: $"0x{source.NodePointer:X}",
-                Preview: $"depth={source.Depth}, nodeId={source.NodeId}, type={source.NodeType}",
+                ListPosition: slotIndex,
+                VisibleRowNumber: slotIndex,
+                DisplayName: stringCandidates[i],
+                NoteOrComment: "Not available",
+                UniqueIdentifier: $"0x{source.NodePointer:X}",
+                AdditionalVisibleMetadata: $"depth={source.Depth}, nodeId={source.NodeId}, type={source.NodeType}",
                 Source: "Addon tree text extraction (IGameGui.GetAddonByName -> RootNode / UldManager -> visible text nodes)"));
         }
 
