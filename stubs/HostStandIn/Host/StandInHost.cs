@@ -38,6 +38,7 @@ public sealed partial class StandInHost :
         ConfigDirectory = configDirectory;
         this.chat = TextWriter.Synchronized(chat);
         this.log = TextWriter.Synchronized(log);
+        ImGui.CreateContext();
     }
 
     public FileInfo AssemblyLocation { get; }

@@ -66,6 +66,19 @@ public static class ImGui
 
     public static void QueueHover() => hoverNextFrame = true;
 
+    /// <summary>
+    /// A fresh context: no pending actions, headers and popups closed, clipboard empty.
+    /// </summary>
+    public static void CreateContext()
+    {
+        Pending.Clear();
+        Headers.Clear();
+        OpenPopups.Clear();
+        PopupStack.Clear();
+        hoverNextFrame = false;
+        Clipboard = string.Empty;
+    }
+
     public static void NewFrame()
     {
         Lines.Clear();

@@ -1,0 +1,176 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Soldavia.DalamudExporter.Api;
+using Soldavia.DalamudExporter.Retainers;
+
+namespace Soldavia.DalamudExporter.Tests;
+
+/// <summary>
+/// Device pairing and Sync Now against the replacement web service on 127.0.0.1, and the client's
+/// handling of each of the service's answers.
+/// </summary>
+public sealed class PairingAndSyncTests
+{
+    [Fact]
+    public async Task PairingCodeIsRequestedCopiedCheckedPolledAndReset()
+    {
+        await using var service = await ServiceRun.StartAsync();
+        using var run = new PluginRun(apiBaseAddress: service.BaseAddress);
+        run.SaveRetainers("Alba");
+
+        var frame = run.Click("Request Pairing Code") + run.Frame();
+        var code = Regex.Match(frame, "Pairing code ([A-Z0-9]{8}) is ready").Groups[1].Value;
+        Assert.Contains("Status: Waiting for pairing completion", frame);
+        Assert.Contains($"(clipboard: {code})", run.Click("Copy Pairing Code"));
+        Assert.Contains("Pairing is still pending.", run.Click("Check Pairing Status"));
+        Assert.Contains("A pairing request is already pending.", run.Click("Request Pairing Code") + run.Frame());
+
+        (await service.CompletePairingAsync(code)).EnsureSuccessStatusCode();
+        await Task.Delay(TimeSpan.FromSeconds(5.2));
+        run.Frame();
+        frame = run.Frame();
+
+        Assert.Contains("Status: Paired", frame);
+        Assert.Contains("Paired successfully. Device token stored locally and the plugin is connected.", frame);
+        Assert.Matches("Device: [0-9a-f-]{36}", frame);
+
+        run.Click("Reset Pairing State");
+        frame = run.Frame();
+        Assert.Contains("Status: Not paired", frame);
+        Assert.Contains("Local pairing state cleared.", frame);
+    }
+
+    [Fact]
+    public async Task PairingStatusFailuresEachTellTheUserWhatToDo()
+    {
+        await using var service = await ServiceRun.StartAsync(pairingTtlSeconds: 1);
+        using var run = new PluginRun(apiBaseAddress: service.BaseAddress);
+        run.SaveRetainers("Alba");
+
+        run.Click("Request Pairing Code");
+        await Task.Delay(1100);
+        var frame = run.Frame() + run.Frame();
+        Assert.Contains("This pairing code is expired.", frame);
+        Assert.Contains("Pairing code expired. Request a new pairing code.", frame);
+        Assert.Contains("Pairing code expired. Request a new pairing code from the plugin.", run.Click("Check Pairing Status"));
+        Assert.Contains("Status: Not paired", run.Frame());
+
+        var config = PluginRun.SeededConfig(store =>
+            store.SetPendingPairing("no-such-pairing", "ABCDEFGH", DateTimeOffset.UtcNow.AddMinutes(5).ToString("O")));
+        using var unknown = new PluginRun(configDirectory: config, apiBaseAddress: service.BaseAddress);
+        unknown.SaveRetainers("Alba");
+        Assert.Contains("Pairing code was not found.", unknown.Click("Check Pairing Status"));
+        Assert.Contains("Status: Not paired", unknown.Frame());
+    }
+
+    [Fact]
+    public async Task ATokenClaimedElsewhereAsksForANewCode()
+    {
+        await using var service = await ServiceRun.StartAsync();
+        using var run = new PluginRun(apiBaseAddress: service.BaseAddress);
+        run.SaveRetainers("Alba");
+        var code = Regex.Match(run.Click("Request Pairing Code") + run.Frame(), "Pairing code: (\\w+)").Groups[1].Value;
+        (await service.CompletePairingAsync(code)).EnsureSuccessStatusCode();
+        var pending = new RetainerProfileStore(run.Host).GetPairingState();
+        Assert.NotNull(new SoldaviaApiClient(service.BaseAddress).GetPairingStatus(pending.PendingPairingId!).DeviceToken);
+
+        var frame = run.Click("Check Pairing Status") + run.Frame();
+
+        Assert.Contains("the device token was already claimed or is missing. Request a new pairing code.", frame);
+        Assert.Contains("Status: Not paired", frame);
+    }
+
+    [Fact]
+    public async Task SyncNowWarnsAboutUnsyncedRetainersThenUploadsWithTheDeviceToken()
+    {
+        await using var service = await ServiceRun.StartAsync();
+        using var run = new PluginRun(apiBaseAddress: service.BaseAddress);
+        run.SaveRetainers("Alba", "Bram");
+        var code = Regex.Match(run.Click("Request Pairing Code") + run.Frame(), "Pairing code: (\\w+)").Groups[1].Value;
+        (await service.CompletePairingAsync(code)).EnsureSuccessStatusCode();
+        run.Click("Check Pairing Status");
+        run.Click("Stage Retainer");
+
+        var frame = run.Click("Sync Now");
+        Assert.Contains("Some active retainers are not synced in this session.", frame);
+        Assert.Contains("* Bram", frame);
+        Assert.DoesNotContain("* Alba", frame);
+        run.Click("Cancel");
+        Assert.DoesNotContain("=== popup", run.Frame());
+        Assert.DoesNotContain("Sync started", run.Chat.ToString());
+
+        run.Click("Sync Now");
+        run.Click("Continue Sync Anyway");
+        var chat = await PluginRun.Eventually(() => run.Chat.ToString(), c => c.Contains("Inventory sync completed"));
+
+        Assert.Contains("Uploaded to Soldavia API: 3 items, 2 retainers, 7 locations", chat);
+        Assert.Contains("user=user-1: 3 items, 2 retainers, 7 locations", service.Output);
+        frame = run.Frame();
+        Assert.Contains("Retainers synced this session: 0 of 2", frame);
+        Assert.Contains("Last sync:", frame);
+    }
+
+    [Fact]
+    public async Task SyncWithARejectedTokenAsksForPairingAgain()
+    {
+        await using var service = await ServiceRun.StartAsync();
+        var config = PluginRun.SeededConfig(store => store.SetPairedDevice("session", "device", "forgotten-token", null, null, null));
+        using var run = new PluginRun(configDirectory: config, apiBaseAddress: service.BaseAddress);
+        run.Host.UiBuilder.RaiseOpenMainUi();
+
+        run.Click("Sync Now");
+
+        var chat = await PluginRun.Eventually(() => run.Chat.ToString(), c => c.Contains("Inventory sync failed"));
+        Assert.Contains("[chat error] Inventory sync failed in", chat);
+        Assert.Contains("Inventory upload was rejected. This device needs to be paired again.", chat);
+        Assert.DoesNotContain("[upload]", service.Output);
+    }
+
+    [Fact]
+    public async Task ClientTurnsEachServiceAnswerIntoItsResultOrError()
+    {
+        await using var service = await ServiceRun.StartAsync();
+        var client = new SoldaviaApiClient(service.BaseAddress);
+
+        var first = client.RequestPairingCode("device-1");
+        Assert.False(client.GetPairingStatus(first.PairingId).Paired);
+        var second = client.RequestPairingCode("device-1");
+        AssertApiError(HttpStatusCode.Conflict, "PAIRING_CODE_CONFLICT", () => client.GetPairingStatus(first.PairingId));
+        AssertApiError(HttpStatusCode.NotFound, "PAIRING_CODE_NOT_FOUND", () => client.GetPairingStatus("missing"));
+
+        (await service.CompletePairingAsync(second.PairingCode)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.Conflict, (await service.CompletePairingAsync(second.PairingCode)).StatusCode);
+        var paired = client.GetPairingStatus(second.PairingId);
+        Assert.True(paired.Paired);
+        Assert.Null(client.GetPairingStatus(second.PairingId).DeviceToken);
+
+        var me = client.GetPluginAuthMe(paired.DeviceToken!);
+        Assert.Equal(("device-1", "user-1", paired.PluginSessionId), (me.PluginDeviceId, me.UserId, me.PluginSessionId));
+        AssertApiError(HttpStatusCode.Unauthorized, "UNAUTHORIZED", () => client.GetPluginAuthMe("wrong"));
+        var upload = Assert.ThrowsAsync<SoldaviaApiException>(() => client.UploadInventorySnapshotAsync("{}", "wrong", CancellationToken.None));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await upload).StatusCode);
+        await client.UploadInventorySnapshotAsync("{\"retainers\":[],\"items\":[]}", paired.DeviceToken!, CancellationToken.None);
+        Assert.Contains("0 items, 0 retainers, 0 locations", service.Output);
+
+        Assert.Throws<HttpRequestException>(() => new SoldaviaApiClient("http://127.0.0.1:9").RequestPairingCode("device-1"));
+    }
+
+    [Fact]
+    public async Task ClientReportsAnExpiredCode()
+    {
+        await using var service = await ServiceRun.StartAsync(pairingTtlSeconds: 1);
+        var client = new SoldaviaApiClient(service.BaseAddress);
+        var pairing = client.RequestPairingCode("device-1");
+        await Task.Delay(1100);
+
+        AssertApiError(HttpStatusCode.Gone, "PAIRING_CODE_EXPIRED", () => client.GetPairingStatus(pairing.PairingId));
+        Assert.Equal(HttpStatusCode.Gone, (await service.CompletePairingAsync(pairing.PairingCode)).StatusCode);
+    }
+
+    private static void AssertApiError(HttpStatusCode status, string code, Action call)
+    {
+        var error = Assert.Throws<SoldaviaApiException>(call);
+        Assert.Equal((status, code), (error.StatusCode, error.Code));
+        Assert.False(string.IsNullOrWhiteSpace(error.Message));
+    }
+}
