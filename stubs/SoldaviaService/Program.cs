@@ -15,6 +15,7 @@ namespace Soldavia.Service
         public static WebApplication Build(string[] args, TextWriter output)
         {
             var builder = WebApplication.CreateBuilder(args);
+            builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             var app = builder.Build();
             var service = new PairingService(TimeSpan.FromSeconds(builder.Configuration.GetValue("PairingTtlSeconds", 600)));
 

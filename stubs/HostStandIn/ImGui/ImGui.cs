@@ -54,6 +54,7 @@ public static class ImGui
     private static bool hovered;
     private static int disabledDepth;
     private static bool sameLine;
+    private static int lastItemLine = -1;
 
     public static string Clipboard { get; private set; } = string.Empty;
 
@@ -88,6 +89,7 @@ public static class ImGui
         hoverNextFrame = false;
         disabledDepth = 0;
         sameLine = false;
+        lastItemLine = -1;
     }
 
     public static IReadOnlyList<string> EndFrame()
@@ -148,12 +150,12 @@ public static class ImGui
 
     public static bool IsItemHovered() => hovered;
 
-    public static void SetTooltip(string text) => Add($"(tooltip: {text})");
+    public static void SetTooltip(string text) => Lines.Add($"(tooltip: {text})");
 
     public static void SetClipboardText(string text)
     {
         Clipboard = text;
-        Add($"(clipboard: {text})");
+        Lines.Add($"(clipboard: {text})");
     }
 
     public static void TextUnformatted(string text) => Add(text);
@@ -267,15 +269,19 @@ public static class ImGui
         return null;
     }
 
+    /// <summary>
+    /// After SameLine the item joins the line of the item drawn before it.
+    /// </summary>
     private static void Add(string line)
     {
-        if (sameLine && Lines.Count > 0)
+        if (sameLine && lastItemLine >= 0)
         {
-            Lines[^1] += "  " + line;
+            Lines[lastItemLine] += "  " + line;
         }
         else
         {
             Lines.Add(line);
+            lastItemLine = Lines.Count - 1;
         }
 
         sameLine = false;
