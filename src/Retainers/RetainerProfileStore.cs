@@ -41,7 +41,7 @@ public sealed class RetainerProfileStore : IRetainerSyncMetadataStore
     }
 
     /// <summary>
-    /// Replaces the saved profiles with copies of the drafts. Refused, with the reason, when a slot
+    /// Replaces the saved profiles with the drafts. Refused, with the reason, when a slot
     /// is outside 1 to 8, an active slot has no display name, or two drafts share a slot.
     /// </summary>
     public ProfileSaveResult SaveProfiles(IReadOnlyList<RetainerProfile> drafts)
@@ -66,7 +66,7 @@ public sealed class RetainerProfileStore : IRetainerSyncMetadataStore
 
         lock (gate)
         {
-            state.Profiles = drafts.Select(Copy).ToList();
+            state.Profiles = drafts.ToList();
             Save();
         }
 
@@ -162,18 +162,6 @@ public sealed class RetainerProfileStore : IRetainerSyncMetadataStore
 
     public void MarkAuthFailure(string message)
         => UpdatePairing(pairing => pairing with { LastAuthErrorMessage = message });
-
-    private static RetainerProfile Copy(RetainerProfile profile) => new()
-    {
-        ProfileId = profile.ProfileId,
-        FriendlyName = profile.FriendlyName,
-        ExportIndex = profile.ExportIndex,
-        IsActive = profile.IsActive,
-        SortOrder = profile.SortOrder,
-        Marker = profile.Marker,
-        LastSyncedAtUtc = profile.LastSyncedAtUtc,
-        LastCapturedStackCount = profile.LastCapturedStackCount,
-    };
 
     private void UpdatePairing(Func<PairingStateSnapshot, PairingStateSnapshot> change)
     {

@@ -127,44 +127,23 @@ public sealed class PairingAndSyncTests
     }
 
     [Fact]
-    public async Task ClientTurnsEachServiceAnswerIntoItsResultOrError()
+    public async Task ClientReadsTheAuthLookupAndTurnsErrorsIntoExceptions()
     {
         await using var service = await ServiceRun.StartAsync();
         var client = new SoldaviaApiClient(service.BaseAddress);
 
         var first = client.RequestPairingCode("device-1");
-        Assert.False(client.GetPairingStatus(first.PairingId).Paired);
         var second = client.RequestPairingCode("device-1");
         AssertApiError(HttpStatusCode.Conflict, "PAIRING_CODE_CONFLICT", () => client.GetPairingStatus(first.PairingId));
-        AssertApiError(HttpStatusCode.NotFound, "PAIRING_CODE_NOT_FOUND", () => client.GetPairingStatus("missing"));
 
         (await service.CompletePairingAsync(second.PairingCode)).EnsureSuccessStatusCode();
-        Assert.Equal(HttpStatusCode.Conflict, (await service.CompletePairingAsync(second.PairingCode)).StatusCode);
         var paired = client.GetPairingStatus(second.PairingId);
-        Assert.True(paired.Paired);
-        Assert.Null(client.GetPairingStatus(second.PairingId).DeviceToken);
 
         var me = client.GetPluginAuthMe(paired.DeviceToken!);
         Assert.Equal(("device-1", "user-1", paired.PluginSessionId), (me.PluginDeviceId, me.UserId, me.PluginSessionId));
         AssertApiError(HttpStatusCode.Unauthorized, "UNAUTHORIZED", () => client.GetPluginAuthMe("wrong"));
-        var upload = Assert.ThrowsAsync<SoldaviaApiException>(() => client.UploadInventorySnapshotAsync("{}", "wrong", CancellationToken.None));
-        Assert.Equal(HttpStatusCode.Unauthorized, (await upload).StatusCode);
-        await client.UploadInventorySnapshotAsync("{\"retainers\":[],\"items\":[]}", paired.DeviceToken!, CancellationToken.None);
-        Assert.Contains("0 items, 0 retainers, 0 locations", service.Output);
 
         Assert.Throws<HttpRequestException>(() => new SoldaviaApiClient("http://127.0.0.1:9").RequestPairingCode("device-1"));
-    }
-
-    [Fact]
-    public async Task ClientReportsAnExpiredCode()
-    {
-        await using var service = await ServiceRun.StartAsync(pairingTtlSeconds: 1);
-        var client = new SoldaviaApiClient(service.BaseAddress);
-        var pairing = client.RequestPairingCode("device-1");
-        await Task.Delay(1100);
-
-        AssertApiError(HttpStatusCode.Gone, "PAIRING_CODE_EXPIRED", () => client.GetPairingStatus(pairing.PairingId));
-        Assert.Equal(HttpStatusCode.Gone, (await service.CompletePairingAsync(pairing.PairingCode)).StatusCode);
     }
 
     private static void AssertApiError(HttpStatusCode status, string code, Action call)

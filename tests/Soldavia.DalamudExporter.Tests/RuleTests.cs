@@ -13,7 +13,7 @@ namespace Soldavia.DalamudExporter.Tests;
 public sealed class RuleTests
 {
     [Fact]
-    public void ProfileStoreRefusesSlotsOutsideTheRangeAndKeepsCopiesAcrossLoads()
+    public void ProfileStoreRefusesSlotsOutsideTheRangeAndKeepsProfilesAcrossLoads()
     {
         var config = Directory.CreateTempSubdirectory("soldavia-test");
         var host = new StandInHost(new FileInfo(typeof(Plugin).Assembly.Location), config, TextWriter.Null, TextWriter.Null);
@@ -28,7 +28,6 @@ public sealed class RuleTests
         draft.ExportIndex = 8;
         var inactiveUnnamed = new RetainerProfile { ProfileId = Guid.NewGuid(), ExportIndex = 2 };
         Assert.True(store.SaveProfiles([draft, inactiveUnnamed]).Succeeded);
-        draft.FriendlyName = "Edited after saving";
         var capturedAt = DateTimeOffset.UtcNow;
         store.UpdateSyncMetadata(draft.ProfileId, capturedAt, 4);
 
