@@ -23,7 +23,6 @@ namespace Dalamud.Game.Inventory
     }
 
     public readonly record struct GameInventoryItem(
-        GameInventoryType ContainerType,
         uint InventorySlot,
         uint ItemId,
         int Quantity,

@@ -69,8 +69,6 @@ public interface ICommandManager
     bool AddHandler(string command, CommandInfo info);
 
     bool RemoveHandler(string command);
-
-    bool ProcessCommand(string content);
 }
 
 public interface IChatGui

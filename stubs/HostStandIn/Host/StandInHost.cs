@@ -132,12 +132,12 @@ public sealed partial class StandInHost :
         var slots = new GameInventoryItem[container.Size];
         for (var slot = 0; slot < slots.Length; slot++)
         {
-            slots[slot] = new GameInventoryItem(type, (uint)slot, 0, 0, false);
+            slots[slot] = new GameInventoryItem((uint)slot, 0, 0, false);
         }
 
         foreach (var stack in container.Items)
         {
-            slots[stack.Slot] = new GameInventoryItem(type, stack.Slot, stack.ItemId, stack.Quantity, stack.Hq);
+            slots[stack.Slot] = new GameInventoryItem(stack.Slot, stack.ItemId, stack.Quantity, stack.Hq);
         }
 
         return slots;

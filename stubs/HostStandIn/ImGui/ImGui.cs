@@ -56,8 +56,6 @@ public static class ImGui
     private static bool sameLine;
     private static int lastItemLine = -1;
 
-    public static string Clipboard { get; private set; } = string.Empty;
-
     /// <summary>
     /// Queues a click for the Nth widget with this label (1 = first) in the next frame.
     /// </summary>
@@ -68,7 +66,7 @@ public static class ImGui
     public static void QueueHover() => hoverNextFrame = true;
 
     /// <summary>
-    /// A fresh context: no pending actions, headers and popups closed, clipboard empty.
+    /// A fresh context: no pending actions, headers and popups closed.
     /// </summary>
     public static void CreateContext()
     {
@@ -77,7 +75,6 @@ public static class ImGui
         OpenPopups.Clear();
         PopupStack.Clear();
         hoverNextFrame = false;
-        Clipboard = string.Empty;
     }
 
     public static void NewFrame()
@@ -152,11 +149,7 @@ public static class ImGui
 
     public static void SetTooltip(string text) => Lines.Add($"(tooltip: {text})");
 
-    public static void SetClipboardText(string text)
-    {
-        Clipboard = text;
-        Lines.Add($"(clipboard: {text})");
-    }
+    public static void SetClipboardText(string text) => Lines.Add($"(clipboard: {text})");
 
     public static void TextUnformatted(string text) => Add(text);
 
