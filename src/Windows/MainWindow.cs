@@ -48,6 +48,7 @@ public class MainWindow : Window, IDisposable
     private readonly List<RetainerProfile> profileDrafts = [];
     private bool openUnsyncedWarningPopup;
     private DateTimeOffset lastPairingPollAtUtc = DateTimeOffset.MinValue;
+    private Task pairingStatusCheck = Task.CompletedTask;
     private Guid? currentRetainerSyncProfileId;
     private string currentRetainerSyncStatus = string.Empty;
 
@@ -231,9 +232,9 @@ public class MainWindow : Window, IDisposable
                 }
             }
             ImGui.SameLine();
-            if (ImGui.Button("Check Pairing Status"))
+            if (ImGui.Button("Check Pairing Status") && this.pairingStatusCheck.IsCompleted)
             {
-                RefreshPairingStatus(manual: true);
+                this.pairingStatusCheck = Task.Run(() => RefreshPairingStatus(manual: true));
             }
             ImGui.TextDisabled($"Pairing expires: {pairingState.PendingPairingExpiresAtUtc}");
             if (pairingState.HasPendingPairingExpired())
@@ -328,10 +329,11 @@ public class MainWindow : Window, IDisposable
 
             // Polls at most once every five seconds while a code is pending. This method runs
             // every frame, so without the throttle the status endpoint would be called at frame
-            // rate.
-            if (DateTimeOffset.UtcNow - this.lastPairingPollAtUtc >= TimeSpan.FromSeconds(5))
+            // rate. The check runs off the frame, one at a time, so a slow service does not
+            // freeze the game.
+            if (this.pairingStatusCheck.IsCompleted && DateTimeOffset.UtcNow - this.lastPairingPollAtUtc >= TimeSpan.FromSeconds(5))
             {
-                RefreshPairingStatus(manual: false);
+                this.pairingStatusCheck = Task.Run(() => RefreshPairingStatus(manual: false));
             }
         }
     }

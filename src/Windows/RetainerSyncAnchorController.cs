@@ -180,6 +180,12 @@ public sealed class RetainerSyncAnchorController
             }
         }
 
+        // This tests the last item drawn, the Stage button, and also while it is disabled.
+        if (ImGui.IsItemHovered(ImGuiHoveredFlags.AllowWhenDisabled))
+        {
+            ImGui.SetTooltip("Stages the currently open retainer. Press Sync Now to upload everything to Soldavia.");
+        }
+
         ImGui.SameLine();
         if (ImGui.Button("Sync Now", new Vector2(140, 0)))
         {
@@ -231,13 +237,6 @@ public sealed class RetainerSyncAnchorController
         if (!hasSelectedProfile)
         {
             ImGui.EndDisabled();
-        }
-
-        // This tests the last item drawn, which is the Sync Now button, so the tooltip shows only
-        // when hovering that button.
-        if (ImGui.IsItemHovered())
-        {
-            ImGui.SetTooltip("Stages the currently open retainer. Press Sync Now to upload everything to Soldavia.");
         }
 
         var textHeight = ImGui.GetTextLineHeightWithSpacing();

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Soldavia.DalamudExporter.Api;
 using Soldavia.DalamudExporter.Retainers;
@@ -22,13 +24,13 @@ public sealed class PairingAndSyncTests
         var code = Regex.Match(frame, "Pairing code ([A-Z0-9]{8}) is ready").Groups[1].Value;
         Assert.Contains("Status: Waiting for pairing completion", frame);
         Assert.Contains($"(clipboard: {code})", run.Click("Copy Pairing Code"));
-        Assert.Contains("Pairing is still pending.", run.Click("Check Pairing Status"));
+        run.Click("Check Pairing Status");
+        Assert.Contains("Pairing is still pending.", await run.EventuallyDrawn("Pairing is still pending."));
         Assert.Contains("A pairing request is already pending.", run.Click("Request Pairing Code") + run.Frame());
 
         (await service.CompletePairingAsync(code)).EnsureSuccessStatusCode();
         await Task.Delay(TimeSpan.FromSeconds(5.2));
-        run.Frame();
-        frame = run.Frame();
+        frame = await run.EventuallyDrawn("Paired successfully.");
 
         Assert.Contains("Status: Paired", frame);
         Assert.Contains("Paired successfully. Device token stored locally and the plugin is connected.", frame);
@@ -52,15 +54,28 @@ public sealed class PairingAndSyncTests
         var frame = run.Frame() + run.Frame();
         Assert.Contains("This pairing code is expired.", frame);
         Assert.Contains("Pairing code expired. Request a new pairing code.", frame);
-        Assert.Contains("Pairing code expired. Request a new pairing code from the plugin.", run.Click("Check Pairing Status"));
+        run.Click("Check Pairing Status");
+        Assert.Contains("Pairing code expired. Request a new pairing code from the plugin.", await run.EventuallyDrawn("from the plugin."));
         Assert.Contains("Status: Not paired", run.Frame());
 
-        var config = PluginRun.SeededConfig(store =>
+        string Pending() => PluginRun.SeededConfig(store =>
             store.SetPendingPairing("no-such-pairing", "ABCDEFGH", DateTimeOffset.UtcNow.AddMinutes(5).ToString("O")));
-        using var unknown = new PluginRun(configDirectory: config, apiBaseAddress: service.BaseAddress);
+        using var unknown = new PluginRun(configDirectory: Pending(), apiBaseAddress: service.BaseAddress);
         unknown.SaveRetainers("Alba");
-        Assert.Contains("Pairing code was not found.", unknown.Click("Check Pairing Status"));
+        unknown.Click("Check Pairing Status");
+        Assert.Contains("Pairing code was not found.", await unknown.EventuallyDrawn("Pairing code was not found."));
         Assert.Contains("Status: Not paired", unknown.Frame());
+
+        // A service that never answers keeps the status check off the frame.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var waiting = new PluginRun(configDirectory: Pending(), apiBaseAddress: $"http://{silent.LocalEndpoint}");
+        var watch = Stopwatch.StartNew();
+        waiting.SaveRetainers("Alba");
+        waiting.Frame();
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), $"frames blocked for {watch.Elapsed}");
+        Assert.Contains("Checking pairing status...", await waiting.EventuallyDrawn("Checking pairing status..."));
+        silent.Stop();
     }
 
     [Fact]
@@ -74,7 +89,8 @@ public sealed class PairingAndSyncTests
         var pending = new RetainerProfileStore(run.Host).GetPairingState();
         Assert.NotNull(new SoldaviaApiClient(service.BaseAddress).GetPairingStatus(pending.PendingPairingId!).DeviceToken);
 
-        var frame = run.Click("Check Pairing Status") + run.Frame();
+        run.Click("Check Pairing Status");
+        var frame = await run.EventuallyDrawn("already claimed");
 
         Assert.Contains("the device token was already claimed or is missing. Request a new pairing code.", frame);
         Assert.Contains("Status: Not paired", frame);
@@ -89,6 +105,7 @@ public sealed class PairingAndSyncTests
         var code = Regex.Match(run.Click("Request Pairing Code") + run.Frame(), "Pairing code: (\\w+)").Groups[1].Value;
         (await service.CompletePairingAsync(code)).EnsureSuccessStatusCode();
         run.Click("Check Pairing Status");
+        await run.EventuallyDrawn("Status: Paired");
         run.Click("Stage Retainer");
 
         var frame = run.Click("Sync Now");

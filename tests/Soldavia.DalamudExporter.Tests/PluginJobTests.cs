@@ -213,6 +213,7 @@ public sealed class PluginJobTests
         run.Host.EnterGame(PluginRun.Game(game => game["addons"] = new JsonArray()));
         frame = run.Click("Refresh Retainer List Inspector");
         Assert.Contains("Addon lifecycle events observed: 2", frame);
+        Assert.Contains("Addon IsNull=True, IsReady=False", frame);
         Assert.Contains("Agent IsNull=False, IsAgentActive=False", frame);
         Assert.Contains("retainerDisplayName: Unavailable in current context", frame);
     }

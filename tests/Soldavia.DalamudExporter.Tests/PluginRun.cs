@@ -90,6 +90,11 @@ internal sealed class PluginRun : IDisposable
         return read();
     }
 
+    /// <summary>
+    /// Draws frames until one shows the text, as background work such as a status check finishes.
+    /// </summary>
+    public Task<string> EventuallyDrawn(string text) => Eventually(Frame, frame => frame.Contains(text));
+
     public void Dispose() => Host.Unload();
 }
 

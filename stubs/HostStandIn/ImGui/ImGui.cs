@@ -33,6 +33,7 @@ public enum ImGuiHoveredFlags
     None = 0,
     AllowWhenBlockedByPopup = 32,
     NoPopupHierarchy = 8,
+    AllowWhenDisabled = 1024,
 }
 
 [Flags]
@@ -145,7 +146,7 @@ public static class ImGui
 
     public static bool IsWindowHovered(ImGuiHoveredFlags flags) => hovered;
 
-    public static bool IsItemHovered() => hovered;
+    public static bool IsItemHovered(ImGuiHoveredFlags flags) => hovered;
 
     public static void SetTooltip(string text) => Lines.Add($"(tooltip: {text})");
 
