@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Soldavia.DalamudExporter.Export;
 
@@ -7,9 +7,9 @@ public sealed record RetainerExport
     /// <summary>
     /// -1 when "retainerIndex" is absent, so a missing index never reads as 0.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("retainerIndex")] public int RetainerIndex { get; init; } = -1;
+    [JsonPropertyName("retainerIndex")] public int RetainerIndex { get; init; } = -1;
 
-    [System.Text.Json.Serialization.JsonPropertyName("name")] public string Name { get; init; } = string.Empty;
+    [JsonPropertyName("name")] public string Name { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("notes")] public string Notes { get; init; } = string.Empty;
+    [JsonPropertyName("notes")] public string Notes { get; init; } = string.Empty;
 }
