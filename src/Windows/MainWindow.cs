@@ -647,10 +647,10 @@ public class MainWindow : Window, IDisposable
         // The unsynced list is recomputed every frame from the store. It stays current if a
         // retainer is staged while the modal is open.
         var profiles = retainerProfileStore.GetProfiles();
-        var unsyncedNames = GetUnsyncedActiveProfiles(profiles);
+        var unsyncedProfiles = GetUnsyncedActiveProfiles(profiles);
         ImGui.TextWrapped("Some active retainers are not synced in this session.");
         ImGui.Spacing();
-        foreach (var profile in unsyncedNames)
+        foreach (var profile in unsyncedProfiles)
         {
             ImGui.BulletText(profile.FriendlyName);
             ImGui.TextDisabled($"Retainer Slot {profile.ExportIndex}");
@@ -1091,10 +1091,10 @@ public class MainWindow : Window, IDisposable
         foreach (var container in containers)
         {
             ImGui.TextWrapped(
-                $"{container.ContainerType} (ID {(uint)container.ContainerType}): slots={container.SlotCount}, occupied={container.OccupiedSlots}, accessible={(container.HasAccessibleData ? "yes" : "no")}, HQ seen={(container.HasHqItems ? "yes" : "no")}, NQ seen={(container.HasNqItems ? "yes" : "no")}.");
+                $"{container.ContainerType} (ID {container.ContainerId}): slots={container.SlotCount}, occupied={container.OccupiedSlots}, accessible={(container.HasAccessibleData ? "yes" : "no")}, HQ seen={(container.HasHqItems ? "yes" : "no")}, NQ seen={(container.HasNqItems ? "yes" : "no")}.");
             if (!string.IsNullOrWhiteSpace(container.AvailabilityNote))
             {
-                ImGui.TextWrapped(container.AvailabilityNote!);
+                ImGui.TextWrapped(container.AvailabilityNote);
             }
 
             ImGui.Spacing();
