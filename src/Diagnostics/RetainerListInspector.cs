@@ -276,7 +276,7 @@ public sealed partial class RetainerListInspector : IDisposable
     {
         var rawSelectStringTexts = TryGetCurrentSelectStringTexts();
         var detectedName = ParseRetainerNameFromRawSelectStringTexts(rawSelectStringTexts);
-        var activeProfileRows = profiles
+        var profileRows = profiles
             .Select(profile => new RetainerProfileDebugRow(
                 FriendlyName: profile.FriendlyName?.Trim() ?? string.Empty,
                 ExportIndex: profile.ExportIndex,
@@ -286,7 +286,7 @@ public sealed partial class RetainerListInspector : IDisposable
         return new RetainerClickFailureDiagnostics(
             RawSelectStringTexts: rawSelectStringTexts,
             ParsedRetainerName: detectedName,
-            ProfilesPassedIntoResolver: activeProfileRows,
+            ProfilesPassedIntoResolver: profileRows,
             MatcherMethod: "TryResolveCurrentRetainerProfile",
             Resolution: CaptureRetainerResolutionDebugSnapshot(profiles));
     }

@@ -154,17 +154,17 @@ public sealed class RetainerSyncAnchorController
                 try
                 {
                     Plugin.ChatGui.Print("Staging the currently open retainer...");
-                    var fireAndForgetResult = retainerCaptureService.SyncOpenRetainerToProfile(selectedProfile);
-                    if (fireAndForgetResult.Succeeded)
+                    var stageResult = retainerCaptureService.SyncOpenRetainerToProfile(selectedProfile);
+                    if (stageResult.Succeeded)
                     {
-                        var successMessage = fireAndForgetResult.Message;
+                        var successMessage = stageResult.Message;
                         Plugin.ChatGui.Print(successMessage);
                         Plugin.Log.Information("[RetainerDebug] {Message}", successMessage);
                         status = successMessage;
                     }
                     else
                     {
-                        var failureMessage = $"Soldavia stage failed: {fireAndForgetResult.Message}";
+                        var failureMessage = $"Soldavia stage failed: {stageResult.Message}";
                         Plugin.ChatGui.Print(failureMessage);
                         Plugin.Log.Information("[RetainerDebug] {Message}", failureMessage);
                         status = failureMessage;
