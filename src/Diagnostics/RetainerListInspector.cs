@@ -198,11 +198,11 @@ public sealed partial class RetainerListInspector : IDisposable
         var observedTexts = GetCurrentRetainerUiTexts();
         // The parsed SelectString name is passed as the preferred match source; an empty string
         // makes the evaluation fall back to scanning observed texts.
-        var fallbackDetectedName = TryDetectCurrentRetainerName(out var detectedRetainerName)
+        var parsedRetainerName = TryDetectCurrentRetainerName(out var detectedRetainerName)
             ? detectedRetainerName
             : string.Empty;
 
-        var evaluation = EvaluateCurrentRetainerProfileResolution(profiles, observedTexts, fallbackDetectedName);
+        var evaluation = EvaluateCurrentRetainerProfileResolution(profiles, observedTexts, parsedRetainerName);
         // The evaluation holds only the profile id, so the instance is looked up again in the
         // caller's list. If ids repeat, the first one in the list wins.
         profile = evaluation.ResolvedProfileId is null
@@ -250,10 +250,10 @@ public sealed partial class RetainerListInspector : IDisposable
             .ToArray();
 
         var observedTexts = GetCurrentRetainerUiTexts();
-        var fallbackDetectedName = TryDetectCurrentRetainerName(out var detectedRetainerName)
+        var parsedRetainerName = TryDetectCurrentRetainerName(out var detectedRetainerName)
             ? detectedRetainerName
             : string.Empty;
-        var evaluation = EvaluateCurrentRetainerProfileResolution(profiles, observedTexts, fallbackDetectedName);
+        var evaluation = EvaluateCurrentRetainerProfileResolution(profiles, observedTexts, parsedRetainerName);
 
         return new RetainerResolutionDebugSnapshot(
             CapturedAtUtc: DateTimeOffset.UtcNow,
@@ -374,7 +374,7 @@ public sealed partial class RetainerListInspector : IDisposable
     private RetainerResolutionEvaluation EvaluateCurrentRetainerProfileResolution(
         IReadOnlyList<RetainerProfile> profiles,
         IReadOnlyList<string> observedTexts,
-        string? fallbackDetectedName)
+        string? parsedRetainerName)
     {
         var notes = new List<string>();
         if (!condition[ConditionFlag.OccupiedSummoningBell])
@@ -402,18 +402,18 @@ public sealed partial class RetainerListInspector : IDisposable
         var candidateHits = new List<RetainerProfile>();
         // With a parsed name, each profile is compared to that single name and the observed texts
         // are ignored. This keeps unrelated window text from matching.
-        if (!string.IsNullOrWhiteSpace(fallbackDetectedName))
+        if (!string.IsNullOrWhiteSpace(parsedRetainerName))
         {
             foreach (var candidate in activeProfiles)
             {
-                if (!RetainerProfileMatcher.NamesMatch(candidate.FriendlyName, fallbackDetectedName))
+                if (!RetainerProfileMatcher.NamesMatch(candidate.FriendlyName, parsedRetainerName))
                 {
                     notes.Add($"Slot {candidate.ExportIndex} ({candidate.FriendlyName}) did not match the parsed retainer name.");
                     continue;
                 }
 
                 candidateHits.Add(candidate);
-                notes.Add($"Slot {candidate.ExportIndex} ({candidate.FriendlyName}) matched the parsed retainer name '{fallbackDetectedName}'.");
+                notes.Add($"Slot {candidate.ExportIndex} ({candidate.FriendlyName}) matched the parsed retainer name '{parsedRetainerName}'.");
             }
         }
         else
@@ -439,8 +439,8 @@ public sealed partial class RetainerListInspector : IDisposable
             var resolved = candidateHits[0];
             // Reports the parsed name when there is one; otherwise it reports the profile's own
             // name, since that is what matched the text.
-            var detectedName = !string.IsNullOrWhiteSpace(fallbackDetectedName)
-                ? fallbackDetectedName
+            var detectedName = !string.IsNullOrWhiteSpace(parsedRetainerName)
+                ? parsedRetainerName
                 : resolved.FriendlyName;
 
             return new RetainerResolutionEvaluation(
@@ -463,7 +463,7 @@ public sealed partial class RetainerListInspector : IDisposable
                 ResolvedProfileId: null,
                 ResolvedProfileName: string.Empty,
                 ResolvedProfileIndex: null,
-                DetectedName: fallbackDetectedName ?? string.Empty,
+                DetectedName: parsedRetainerName ?? string.Empty,
                 ResolverSummary: "No unique profile matched the visible retainer text.",
                 Notes: notes,
                 CanSyncWithoutSavedProfile: false);
@@ -476,7 +476,7 @@ public sealed partial class RetainerListInspector : IDisposable
             ResolvedProfileId: null,
             ResolvedProfileName: string.Empty,
             ResolvedProfileIndex: null,
-            DetectedName: fallbackDetectedName ?? string.Empty,
+            DetectedName: parsedRetainerName ?? string.Empty,
             ResolverSummary: "No configured profile matched the visible retainer text.",
             Notes: notes,
             CanSyncWithoutSavedProfile: false);
